@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
-using OptiLanguageMaster.Core.Authorization;
 using OptiLanguageMaster.Core.Interfaces;
 using OptiLanguageMaster.Infrastructure.Catalog;
 using OptiLanguageMaster.Infrastructure.Hubs;

@@ -1,0 +1,7 @@
+namespace OptiLanguageMaster.Core.Models;
+
+public enum SegmentContentType
+{
+    PlainText,
+    Html
+}
