@@ -2,7 +2,7 @@ using OptiLanguageMaster.Core.Enums;
 
 namespace OptiLanguageMaster.Core.Models;
 
-public sealed class TranslationJob
+public sealed record TranslationJob
 {
     public Guid JobId { get; init; }
     public string? JobName { get; init; }

@@ -2,7 +2,7 @@ using OptiLanguageMaster.Core.Enums;
 
 namespace OptiLanguageMaster.Core.Models;
 
-public sealed class TranslationJobItem
+public sealed record TranslationJobItem
 {
     public Guid ItemId { get; init; }
     public Guid JobId { get; init; }
