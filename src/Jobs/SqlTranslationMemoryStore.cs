@@ -114,7 +114,7 @@ public sealed class SqlTranslationMemoryStore : ITranslationMemoryStore
         await using var conn = new SqlConnection(_connectionString);
         // The hash filter means a stored row for the same property, language and provider but
         // older source text returns no row, which callers see as a miss.
-        var row = await conn.QueryFirstOrDefaultAsync<dynamic>(
+        var row = await conn.QueryFirstOrDefaultAsync<dynamic>(new CommandDefinition(
             """
             SELECT * FROM olm_TranslationMemory
             WHERE ContentGuid    = @contentGuid
@@ -123,7 +123,8 @@ public sealed class SqlTranslationMemoryStore : ITranslationMemoryStore
               AND SourceTextHash = @sourceTextHash
               AND ProviderId     = @providerId
             """,
-            new { contentGuid, propertyName, targetLanguage, sourceTextHash, providerId });
+            new { contentGuid, propertyName, targetLanguage, sourceTextHash, providerId },
+            cancellationToken: ct));
 
         // The dynamic row is copied into a typed record column by column through MapRecord.
         return row is null ? null : MapRecord(row);
@@ -195,7 +196,7 @@ public sealed class SqlTranslationMemoryStore : ITranslationMemoryStore
 
         // Only rows whose property and hash both match come back, so a property with a changed
         // source hash is absent from the result.
-        var rows2 = await conn.QueryAsync<dynamic>(sql, p);
+        var rows2 = await conn.QueryAsync<dynamic>(new CommandDefinition(sql, p, cancellationToken: ct));
         // Matches are keyed by property name ignoring case; the returned dictionary is then built
         // from the requested keys, so every requested property gets an entry (null on a miss), and
         // a property name repeated in keys makes ToDictionary throw.
@@ -218,9 +219,9 @@ public sealed class SqlTranslationMemoryStore : ITranslationMemoryStore
         // replaces the existing row for that item, property, language and provider instead of
         // adding a second one, and the RecordId of an existing row is kept. An unset (default)
         // CachedAt is replaced with the current UTC time before it is sent.
-        await conn.ExecuteAsync(
+        await conn.ExecuteAsync(new CommandDefinition(
             """
-            MERGE olm_TranslationMemory AS target
+            MERGE olm_TranslationMemory WITH (HOLDLOCK) AS target
             USING (SELECT @ContentGuid, @PropertyName, @TargetLanguage,
                           @SourceTextHash, @TranslatedText, @ProviderId, @CachedAt)
                 AS source (ContentGuid, PropertyName, TargetLanguage,
@@ -249,7 +250,8 @@ public sealed class SqlTranslationMemoryStore : ITranslationMemoryStore
                 record.TranslatedText,
                 record.ProviderId,
                 CachedAt = record.CachedAt == default ? DateTime.UtcNow : record.CachedAt
-            });
+            },
+            cancellationToken: ct));
     }
 
     // ── Invalidation ─────────────────────────────────────────────────────────

@@ -182,7 +182,7 @@ public sealed class SqlTranslationProjectStore : ITranslationProjectStore
         // Each item is written with its own ProjectId value, inside the same transaction as the
         // project row.
         foreach (var item in items)
-            await InsertItemAsync(conn, tx, item);
+            await InsertItemAsync(conn, tx, item, item.ProjectId);
 
         await tx.CommitAsync(ct);
         return project.Id;
@@ -199,7 +199,7 @@ public sealed class SqlTranslationProjectStore : ITranslationProjectStore
         await conn.OpenAsync(ct);
         await using var tx = await conn.BeginTransactionAsync(ct);
         foreach (var item in items)
-            await InsertItemAsync(conn, tx, item);
+            await InsertItemAsync(conn, tx, item, projectId);
         await tx.CommitAsync(ct);
     }
 
@@ -275,7 +275,7 @@ public sealed class SqlTranslationProjectStore : ITranslationProjectStore
 
     // ── Private helpers ──────────────────────────────────────────────────────
 
-    private static Task InsertItemAsync(SqlConnection conn, DbTransaction tx, ProjectItem item)
+    private static Task InsertItemAsync(SqlConnection conn, DbTransaction tx, ProjectItem item, Guid projectId)
         => conn.ExecuteAsync("""
             IF NOT EXISTS (
                 SELECT 1 FROM olm_ProjectItem
@@ -292,7 +292,7 @@ public sealed class SqlTranslationProjectStore : ITranslationProjectStore
             """,
             new
             {
-                item.Id, item.ProjectId, item.ContentId, item.ContentGuid, item.ContentName,
+                item.Id, ProjectId = projectId, item.ContentId, item.ContentGuid, item.ContentName,
                 item.SourceLanguage, item.TargetLanguage, item.PublishState,
                 item.TranslateName, item.TranslateSlug, item.ProviderId, item.ProviderTargetLanguage,
                 AddedAt = DateTime.UtcNow

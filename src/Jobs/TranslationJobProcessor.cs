@@ -121,7 +121,7 @@ public sealed class TranslationJobProcessor
             // when cancelled, the job is marked Cancelled and no JobCompleted message is sent.
             if (ct.IsCancellationRequested)
             {
-                await _jobStore.UpdateJobStatusAsync(jobId, TranslationJobStatus.Cancelled, ct);
+                await _jobStore.UpdateJobStatusAsync(jobId, TranslationJobStatus.Cancelled, CancellationToken.None);
                 return;
             }
 
@@ -155,7 +155,7 @@ public sealed class TranslationJobProcessor
         {
             if (ct.IsCancellationRequested)
             {
-                await _jobStore.UpdateJobStatusAsync(jobId, TranslationJobStatus.Cancelled, ct);
+                await _jobStore.UpdateJobStatusAsync(jobId, TranslationJobStatus.Cancelled, CancellationToken.None);
                 return;
             }
 
