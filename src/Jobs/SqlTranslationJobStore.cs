@@ -204,11 +204,9 @@ IF NOT EXISTS (
 
     public async Task<PagedResult<TranslationJob>> GetJobsAsync(JobFilter filter, CancellationToken ct = default)
     {
-        var from = filter.From;
-        var to = filter.To;
         // A null TargetLanguage, Status, Editor, From or To turns its WHERE condition into a
         // match-all, so an empty filter pages over every job.
-        var parms = new { filter.TargetLanguage, filter.Status, filter.Editor, From = from, To = to, Offset = filter.Offset, PageSize = filter.PageSize };
+        var parms = new { filter.TargetLanguage, filter.Status, filter.Editor, filter.From, filter.To, filter.Offset, filter.PageSize };
 
         await using var conn = new SqlConnection(_connectionString);
         // Two statements run in one round trip: the page, then the total count under the same

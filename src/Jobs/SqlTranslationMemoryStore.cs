@@ -196,12 +196,12 @@ public sealed class SqlTranslationMemoryStore : ITranslationMemoryStore
 
         // Only rows whose property and hash both match come back, so a property with a changed
         // source hash is absent from the result.
-        var rows2 = await conn.QueryAsync<dynamic>(new CommandDefinition(sql, p, cancellationToken: ct));
+        var matchedRows = await conn.QueryAsync<dynamic>(new CommandDefinition(sql, p, cancellationToken: ct));
         // Matches are keyed by property name ignoring case; the returned dictionary is then built
         // from the requested keys, so every requested property gets an entry (null on a miss), and
         // a property name repeated in keys makes ToDictionary throw.
-        var hits = rows2.ToDictionary(r => (string)r.PropertyName, MapRecord,
-                                      StringComparer.OrdinalIgnoreCase);
+        var hits = matchedRows.ToDictionary(r => (string)r.PropertyName, MapRecord,
+                                            StringComparer.OrdinalIgnoreCase);
 
         // Null for keys with no matching (or stale-hash) record.
         return keys.ToDictionary(
