@@ -371,7 +371,7 @@ IF NOT EXISTS (
         ActualProviderId    = r.ActualProviderId,
         Status              = Enum.Parse<TranslationItemStatus>((string)r.Status),
         ErrorDetail         = r.ErrorDetail,
-        TranslateName       = (bool)(r.TranslateName ?? true),
-        TranslateSlug       = (bool)(r.TranslateSlug ?? false)
+        TranslateName       = r.TranslateName ?? true,
+        TranslateSlug       = r.TranslateSlug ?? false
     };
 }

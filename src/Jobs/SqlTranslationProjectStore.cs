@@ -310,7 +310,7 @@ public sealed class SqlTranslationProjectStore : ITranslationProjectStore
         CreatedBy   = r.CreatedBy,
         CreatedAt   = r.CreatedAt,
         CompletedAt = r.CompletedAt,
-        ItemCount   = (int)(r.ItemCount ?? 0),
+        ItemCount   = r.ItemCount ?? 0,
         LanguagePairs = pairs ?? Array.Empty<(string, string)>()
     };
 
